@@ -31,7 +31,7 @@ namespace CSharpUpdater
                 foreach (var error in compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error))
                     logger.Log(LogLevel.Warning, error.ToString());
 
-            var visited = trees.Where(tree => simpleNames.Any(tree.GetText().ToString().Contains)).ToArray();
+            var visited = trees.Where((tree, i) => simpleNames.Any(sources[i].Text.Contains)).ToArray();
             VisitedSourcesCount = visited.Length;
 
             var updated = new List<SourceFile>();
