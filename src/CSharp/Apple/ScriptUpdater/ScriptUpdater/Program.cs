@@ -109,9 +109,9 @@ namespace ScriptUpdater
             var aliasedAssembliesWithConfigurations = responseFile.References.Where(@ref => (@ref.Aliases?.Count ?? 0) > 0 && assembliesWithPotentialUpdaterConfigurations.Any(a => @ref.AssemblyPath == a));
             if (aliasedAssembliesWithConfigurations.Any())
             {
-                var assamblesWithAliases = aliasedAssembliesWithConfigurations
+                var assembliesWithAliases = aliasedAssembliesWithConfigurations
                     .Aggregate(Environment.NewLine, (acc, curr) => acc + $"\t{string.Join(",", curr.Aliases)} : {curr.AssemblyPath}" + Environment.NewLine);
-                logger.Log(LogLevel.Warning, $"ApiUpdater configurations defined in the following assembly(ies) with aliases will not be applied:{ assamblesWithAliases }");
+                logger.Log(LogLevel.Warning, $"ApiUpdater configurations defined in the following assembly(ies) with aliases will not be applied:{ assembliesWithAliases }");
             }
 
             LogSourcesOfUpdates(logger, allAssemblies, assembliesWithPotentialUpdaterConfigurations, configSourceFilter.ToString());
