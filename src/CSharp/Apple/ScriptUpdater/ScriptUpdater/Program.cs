@@ -38,7 +38,7 @@ namespace ScriptUpdater
             if (args.Length == 2 && args[0] == "--dump-config")
             {
                 DumpConfiguration(args[1]);
-                return 0;
+                return ReturnValues.Success;
             }
 
             if (args.Length < LastValidArgumentIndex)
@@ -198,7 +198,7 @@ namespace ScriptUpdater
         private static int SaveUpdatedSources(IEnumerable<SourceFile> output, string outputPath)
         {
             if (!output.Any())
-                return 0;
+                return ReturnValues.Success;
 
             var updateLog = new List<(string, string)>();
 
