@@ -22,7 +22,7 @@ namespace ScriptUpdater
         const byte OutputPathArgumentIndex = 2;
         const byte ConfigurationSourcesFilterArgumentIndex = 3;
         const byte ResponseFileArgumentIndex = 4;
-        const byte LastValidArgumentIndex = 5;
+        const byte ExpectedArgumentCount = 5;
 
         private static T Profile<T>(Func<T> toProfile, out long elapsedTime)
         {
@@ -41,9 +41,9 @@ namespace ScriptUpdater
                 return ReturnValues.Success;
             }
 
-            if (args.Length < LastValidArgumentIndex)
+            if (args.Length < ExpectedArgumentCount)
             {
-                Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected {0} (source extension, unity editor path, output path, configuration sources regex filter and response file path ) got {1} ({2})", LastValidArgumentIndex, args.Length, string.Join(",", args));
+                Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected {0} (source extension, unity editor path, output path, configuration sources regex filter and response file path ) got {1} ({2})", ExpectedArgumentCount, args.Length, string.Join(",", args));
                 return ReturnValues.InvalidCommandLineArguments;
             }
 
